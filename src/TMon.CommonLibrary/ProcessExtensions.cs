@@ -153,7 +153,11 @@ namespace CU
                 if (boolReturn == true)
                 {
                     TOKEN_USER TokenUser = (TOKEN_USER)Marshal.PtrToStructure(Buffer, typeof(TOKEN_USER));
-                    sid = TokenUser.User.Sid;
+                    // The SID lies in Buffer, which is freed below: hand on a copy, which the caller frees.
+                    byte[] sidBytes = new byte[new SecurityIdentifier(TokenUser.User.Sid).BinaryLength];
+                    Marshal.Copy(TokenUser.User.Sid, sidBytes, 0, sidBytes.Length);
+                    sid = Marshal.AllocHGlobal(sidBytes.Length);
+                    Marshal.Copy(sidBytes, 0, sid, sidBytes.Length);
                 }
                 
             }
@@ -210,6 +214,7 @@ namespace CU
             if (DumpUserInfo(process.Handle, out pSID))
             {
                 ConvertSidToStringSid(pSID, ref accName);
+                Marshal.FreeHGlobal(pSID);
 
                 SecurityIdentifier sid = new SecurityIdentifier(accName);
                 NTAccount user = (NTAccount)sid.Translate(typeof(NTAccount));
