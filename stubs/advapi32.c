@@ -23,8 +23,6 @@ typedef struct {
 
 enum { TokenUser = 1 };
 
-static SID token_sid;
-
 int OpenProcessToken(void *process, int access, intptr_t *token)
 {
     *token = (intptr_t)getuid();
@@ -35,23 +33,25 @@ int GetTokenInformation(intptr_t token, int infoClass, void *info, int length, i
 {
     if (infoClass != TokenUser)
         return 0;
-    *returnLength = sizeof(TOKEN_USER);
-    if (length < (int)sizeof(TOKEN_USER))
-        return 0;
-    memset(&token_sid, 0, sizeof token_sid);
-    token_sid.Revision = 1;
+    SID sid = { 1 };
     if (token == 0) {
-        token_sid.IdentifierAuthority[5] = 5;
-        token_sid.SubAuthorityCount = 1;
-        token_sid.SubAuthority[0] = 18;
+        sid.IdentifierAuthority[5] = 5;
+        sid.SubAuthorityCount = 1;
+        sid.SubAuthority[0] = 18;
     } else {
-        token_sid.IdentifierAuthority[5] = 22;
-        token_sid.SubAuthorityCount = 2;
-        token_sid.SubAuthority[0] = 1;
-        token_sid.SubAuthority[1] = (uint32_t)token;
+        sid.IdentifierAuthority[5] = 22;
+        sid.SubAuthorityCount = 2;
+        sid.SubAuthority[0] = 1;
+        sid.SubAuthority[1] = (uint32_t)token;
     }
-    TOKEN_USER user = { &token_sid, 0 };
+    int sidLength = 8 + 4 * sid.SubAuthorityCount;
+    *returnLength = sizeof(TOKEN_USER) + sidLength;
+    if (length < *returnLength)
+        return 0;
+    /* As on Windows, the SID follows the TOKEN_USER in the caller's buffer. */
+    TOKEN_USER user = { (char *)info + sizeof(TOKEN_USER), 0 };
     memcpy(info, &user, sizeof user);
+    memcpy(user.Sid, &sid, sidLength);
     return 1;
 }
 
