@@ -30,16 +30,16 @@ namespace CU
             var process = System.Diagnostics.Process.GetCurrentProcess();
             var currentSessionId = process.SessionId;
             // Find the initial explorer.exe for the current session  
-            var otherProcess = System.Diagnostics.Process.GetProcesses().Where(p => p.SessionId == currentSessionId && p.ProcessName.Equals("explorer", StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
+            var explorerProcess = System.Diagnostics.Process.GetProcesses().Where(p => p.SessionId == currentSessionId && p.ProcessName.Equals("explorer", StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
 
-            if (otherProcess == null)
+            if (explorerProcess == null)
             {
                 // Nothing has been found return the Current Windows user  
                 return WindowsIdentity.GetCurrent().Name;
             }
 
             // If we've found explorer.exe return it's owner - this is current interactive logon user  
-            return otherProcess.GetIdentity().Name;
+            return explorerProcess.GetIdentity().Name;
         }
 
 

@@ -55,7 +55,7 @@ namespace CU
         TOKEN_INFORMATION_CLASS
         tokenInfoClass,
         IntPtr TokenInformation,
-        int tokeInfoLength,
+        int tokenInfoLength,
         ref int reqLength
         );
 
@@ -122,7 +122,7 @@ namespace CU
 
 
 
-        private static Boolean DumpUserInfo(IntPtr pToken, out IntPtr sid)
+        private static Boolean ProcessHandleToSid(IntPtr processHandle, out IntPtr sid)
         {
             bool boolReturn = false;
             int desiredAccess = TOKEN_QUERY;
@@ -130,7 +130,7 @@ namespace CU
             
             sid = IntPtr.Zero;
 
-            if (OpenProcessToken(pToken, desiredAccess, ref tokenHandle))
+            if (OpenProcessToken(processHandle, desiredAccess, ref tokenHandle))
             {
                 boolReturn = ProcessTokenToSid(tokenHandle, out sid);
                 CloseHandle(tokenHandle);
@@ -178,32 +178,32 @@ namespace CU
         {
             var processName = Process.GetProcessById(pid).ProcessName;
             var processesByName = Process.GetProcessesByName(processName);
-            string processIndexdName = null;
+            string processIndexedName = null;
 
             for (var index = 0; index < processesByName.Length; index++)
             {
-                processIndexdName = index == 0 ? processName : processName + "#" + index;
-                var processId = new PerformanceCounter("Process", "ID Process", processIndexdName);
+                processIndexedName = index == 0 ? processName : processName + "#" + index;
+                var processId = new PerformanceCounter("Process", "ID Process", processIndexedName);
                 if ((int)processId.NextValue() == pid)
                 {
-                    return processIndexdName;
+                    return processIndexedName;
                 }
             }
 
-            return processIndexdName;
+            return processIndexedName;
         }
 
-        private static Process FindPidFromIndexedProcessName(string indexedProcessName)
+        private static Process FindParentFromIndexedProcessName(string indexedProcessName)
         {
             WriteToTxt(indexedProcessName);
-            var parentGenerator = new PerformanceCounter("Process", "Creating Process ID", indexedProcessName);
+            var parentId = new PerformanceCounter("Process", "Creating Process ID", indexedProcessName);
             
-            return Process.GetProcessById((int)parentGenerator.NextValue());
+            return Process.GetProcessById((int)parentId.NextValue());
         }
 
         public static Process Parent(this Process process)
         {
-            return FindPidFromIndexedProcessName(FindIndexedProcessName(process.Id));
+            return FindParentFromIndexedProcessName(FindIndexedProcessName(process.Id));
         }
 
         public static string GetOwner(this Process process)       
@@ -211,7 +211,7 @@ namespace CU
             IntPtr pSID = IntPtr.Zero;
             string accName = "Unknown"; 
 
-            if (DumpUserInfo(process.Handle, out pSID))
+            if (ProcessHandleToSid(process.Handle, out pSID))
             {
                 ConvertSidToStringSid(pSID, ref accName);
                 Marshal.FreeHGlobal(pSID);
