@@ -23,9 +23,6 @@ namespace CU
        
         public static string GetLogonUser()
         {
-            var winIdentity = WindowsIdentity.GetCurrent();
-            var currentWindowsUser = winIdentity.Name;
-
             // Find current user SessionId  
             var process = System.Diagnostics.Process.GetCurrentProcess();
             var currentSessionId = process.SessionId;
@@ -52,12 +49,11 @@ namespace CU
             {
                 var process = System.Diagnostics.Process.GetCurrentProcess();
 
-                var casKey = currentWindowsUser;
                 ProcessExtensions.WriteToTxt("Current Process: " + process.ProcessName);
-                ProcessExtensions.WriteToTxt("Current Process User: " + casKey);
+                ProcessExtensions.WriteToTxt("Current Process User: " + currentWindowsUser);
 
                 var parent = process.Parent();
-                while (parent != null && String.Compare(owner, casKey, true) == 0)
+                while (parent != null && String.Compare(owner, currentWindowsUser, true) == 0)
                 {
                     owner = parent.GetOwner();
 

@@ -125,12 +125,11 @@ namespace CU
         private static Boolean ProcessHandleToSid(IntPtr processHandle, out IntPtr sid)
         {
             bool boolReturn = false;
-            int desiredAccess = TOKEN_QUERY;
             IntPtr tokenHandle = IntPtr.Zero;
             
             sid = IntPtr.Zero;
 
-            if (OpenProcessToken(processHandle, desiredAccess, ref tokenHandle))
+            if (OpenProcessToken(processHandle, TOKEN_QUERY, ref tokenHandle))
             {
                 boolReturn = ProcessTokenToSid(tokenHandle, out sid);
                 CloseHandle(tokenHandle);
